@@ -49,7 +49,7 @@ public sealed class FFmpegDecoderOptions
     public int IntermediateHeight => Rotation is VideoFrameRotation.Rotate90 or VideoFrameRotation.Rotate270 ? OutputWidth : OutputHeight;
 
     /// <summary>
-    /// Throws on the first invalid setting; the default OutputKind must equal Bgra32Frame for
+    /// Throws on the first invalid setting; the default OutputKind must equal Bgra32 for
     /// validation to pass.
     /// </summary>
     public void Validate()
@@ -74,7 +74,7 @@ public sealed class FFmpegDecoderOptions
             throw new ArgumentOutOfRangeException(nameof(TargetFrameRate), "TargetFrameRate must be greater than zero.");
         }
 
-        if (OutputKind != VideoOutputKind.Bgra32Frame)
+        if (OutputKind != VideoOutputKind.Bgra32)
         {
             throw new NotSupportedException("Fenvalix.Decoding.FFmpeg now emits composition-friendly BGRA32 frames only. " +
                                             "Encode MJPEG or other delivery formats in Fenvalix.Rendering.Skia.");

@@ -77,6 +77,7 @@ public sealed unsafe class FFmpegMjpegEncoder : IDisposable
             _codecContext->framerate = new AVRational { num = frameRate, den = 1 };
             _codecContext->pix_fmt = ResolveEncoderPixelFormat(codec);
             _codecContext->thread_count = ResolveEncoderThreadCount();
+            _codecContext->thread_type = ffmpeg.FF_THREAD_SLICE;
             // Full-range colour matches the YUVJ formats preferred for JPEG output.
             _codecContext->color_range = AVColorRange.AVCOL_RANGE_JPEG;
             var qscale = MapJpegQualityToQScale(jpegQuality);
