@@ -24,7 +24,7 @@ apt_opts=(-o "Dir::Etc::SourceList=$work/sources.list" -o Dir::Etc::SourceParts=
 apt-get "${apt_opts[@]}" update
 (cd "$work" && apt-get "${apt_opts[@]}" source --download-only ffmpeg)
 
-tar -xf "$work"/ffmpeg_7.1*.orig.tar.* -C "$work"
+tar -xf "$(ls "$work"/ffmpeg_7.1*.orig.tar.* | grep -v '\.asc$' | head -n 1)" -C "$work"
 cd "$(find "$work" -maxdepth 1 -type d -name 'ffmpeg-7.1*' | head -n 1)"
 ./configure --prefix="$prefix" --enable-shared --disable-static --disable-programs --disable-doc \
   --disable-everything --disable-autodetect --disable-avdevice --disable-postproc --disable-network \
