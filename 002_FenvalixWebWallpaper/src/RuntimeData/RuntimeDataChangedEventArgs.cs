@@ -1,0 +1,11 @@
+namespace Fenvalix.RuntimeData.Abstractions;
+
+public sealed class RuntimeDataChangedEventArgs : EventArgs
+{
+    public RuntimeDataChangedEventArgs(RuntimeDataSnapshot? snapshot)
+    {
+        Snapshot = snapshot;
+    }
+
+    public RuntimeDataSnapshot? Snapshot { get; }
+}
