@@ -6,6 +6,8 @@ namespace CefSharp;
 
 public static class Cef
 {
+    private static readonly CookieManager GlobalCookieManager = new();
+
     public static void EnableWaitForBrowsersToClose()
     {
     }
@@ -13,6 +15,11 @@ public static class Cef
     public static Task<bool> InitializeAsync(CefSettings settings, bool performDependencyCheck, object? browserProcessHandler)
     {
         return Task.FromResult(true);
+    }
+
+    public static CookieManager GetGlobalCookieManager()
+    {
+        return GlobalCookieManager;
     }
 
     /// <summary>

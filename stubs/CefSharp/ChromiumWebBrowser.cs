@@ -21,9 +21,9 @@ public sealed class ChromiumWebBrowser : IWebBrowser, IBrowser, IBrowserHost, ID
     private readonly MainFrame mainFrame = new();
 
     /// <summary>
-    /// The project always creates the browser itself, through CreateBrowserAsync.
+    /// The project always creates the browser itself, through CreateBrowserAsync or CreateBrowser.
     /// </summary>
-    public ChromiumWebBrowser(string address, BrowserSettings browserSettings, bool automaticallyCreateBrowser)
+    public ChromiumWebBrowser(string address, BrowserSettings? browserSettings = null, bool automaticallyCreateBrowser = true)
     {
     }
 
@@ -53,6 +53,14 @@ public sealed class ChromiumWebBrowser : IWebBrowser, IBrowser, IBrowserHost, ID
     {
         IsBrowserInitialized = true;
         return Task.CompletedTask;
+    }
+
+    /// <summary>
+    /// There is no window to create as the window info asks; the browser is only marked created.
+    /// </summary>
+    public void CreateBrowser(WindowInfo windowInfo)
+    {
+        IsBrowserInitialized = true;
     }
 
     public Task ResizeAsync(int width, int height, float? deviceScaleFactor = null)
