@@ -11,7 +11,8 @@ namespace WebWallpaperExample;
 
 /// <summary>
 /// Starts a web wallpaper session for a web project folder (with index.html) or an http(s) URL and
-/// shows how many frames it delivered, or why it could not start.
+/// shows how many frames it delivered, or why it could not start; a button opens the Spotify
+/// sign-in dialog and shows its outcome.
 /// </summary>
 internal static class Program
 {
@@ -85,6 +86,7 @@ internal sealed class ExampleWindow : Window
 {
     private readonly IWebWallpaperSession session;
     private readonly TextBlock statusText = new() { Text = "Starting...", TextWrapping = TextWrapping.Wrap };
+    private readonly TextBlock signInText = new() { TextWrapping = TextWrapping.Wrap };
     private long frameCount;
 
     public ExampleWindow(string source, IWebWallpaperSession session)
@@ -93,6 +95,8 @@ internal sealed class ExampleWindow : Window
         Title = "Web wallpaper example";
         Width = 640;
         Height = 260;
+        var signInButton = new Button { Content = "Sign in to Spotify" };
+        signInButton.Click += async (_, _) => await SignInAsync();
         Content = new StackPanel
         {
             Margin = new Thickness(20),
@@ -100,7 +104,9 @@ internal sealed class ExampleWindow : Window
             Children =
             {
                 new TextBlock { Text = $"Source: {source}", TextWrapping = TextWrapping.Wrap },
-                statusText
+                statusText,
+                signInButton,
+                signInText
             }
         };
 
@@ -124,5 +130,23 @@ internal sealed class ExampleWindow : Window
         {
             statusText.Text = $"Start failed: {exception.GetType().Name}: {exception.Message}";
         }
+    }
+
+    private async Task SignInAsync()
+    {
+        var cookie = await CefSpotifyLoginDialogActivator.ShowDialogAsync(
+            this,
+            "Sign in to Spotify",
+            "Sign in to Spotify below, then press Confirm.",
+            "Confirm",
+            "Cancel");
+
+        // The cookie is a credential: only whether one was captured is shown.
+        signInText.Text = cookie switch
+        {
+            null => "Spotify sign-in cancelled.",
+            "" => "Spotify sign-in: no cookie captured.",
+            _ => "Spotify sign-in: session cookie captured."
+        };
     }
 }
