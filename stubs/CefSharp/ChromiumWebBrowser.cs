@@ -73,8 +73,8 @@ public sealed class ChromiumWebBrowser : IWebBrowser, IBrowser, IBrowserHost, ID
     {
         FrameLoadStart?.Invoke(this, new FrameLoadStartEventArgs(mainFrame));
         RenderProcessMessageHandler?.OnContextCreated(this, this, mainFrame);
-        FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(mainFrame));
         CanExecuteJavascriptInMainFrame = true;
+        FrameLoadEnd?.Invoke(this, new FrameLoadEndEventArgs(mainFrame));
     }
 
     /// <summary>
