@@ -28,7 +28,7 @@ public sealed class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void Registration_rewrites_the_registered_bundle_of_the_installed_version()
+    public void Registration_RewritesTheRegisteredBundleOfTheInstalledVersion()
     {
         var bundle = WriteBundle(_folder);
         Seed(new()
@@ -49,7 +49,7 @@ public sealed class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void Registration_falls_back_to_the_package_cache_braced_folder_or_a_synthetic_code()
+    public void Registration_FallsBackToThePackageCacheBracedFolderOrASyntheticCode()
     {
         var cache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Package Cache");
         var cacheCreated = !Directory.Exists(cache);
@@ -80,7 +80,7 @@ public sealed class ProgramTests : IDisposable
     [Theory]
     [InlineData(null)]
     [InlineData(0)]
-    public void Registration_without_an_installed_runtime_returns_2(int? installed)
+    public void Registration_WithoutAnInstalledRuntimeReturns2(int? installed)
     {
         Seed(installed is null ? new() : new() { [Runtime] = new { Installed = installed, Version = "14.40.33810" } });
 
@@ -88,7 +88,7 @@ public sealed class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void Run_returns_10_when_the_registry_fails()
+    public void Run_Returns10WhenTheRegistryFails()
     {
         File.WriteAllText(Path.Combine(_folder, "registry.json"), "not json");
 
@@ -96,7 +96,7 @@ public sealed class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void Cleanup_removes_product_bundles_in_every_hive_and_view_and_keeps_the_others()
+    public void Cleanup_RemovesProductBundlesInEveryHiveAndViewAndKeepsTheOthers()
     {
         Seed(new()
         {
@@ -122,7 +122,7 @@ public sealed class ProgramTests : IDisposable
     [Theory]
     [InlineData(null)]
     [InlineData("0A4B6F8E-1C2D-4E5F-8A9B-0C1D2E3F4A5B;{0A4B6F8E1C2D4E5F8A9B0C1D2E3F4A5B};{not-a-guid}")]
-    public void Cleanup_without_a_valid_braced_code_returns_0_and_removes_nothing(string? codes)
+    public void Cleanup_WithoutAValidBracedCodeReturns0AndRemovesNothing(string? codes)
     {
         var product = new { DisplayName = "Fenvalix", Publisher = "Fenvalix" };
         Seed(new()
