@@ -185,7 +185,9 @@ public sealed class VideoDecoderSession : IAsyncDisposable, IDisposable
 
             try
             {
-                while (!_cts.Token.IsCancellationRequested)
+                // A faulted delivery loop (a throwing frame handler) ends the session here, so the
+                // fault is raised at once instead of after the source ends, or never when looping.
+                while (!_cts.Token.IsCancellationRequested && !deliveryTask.IsFaulted)
                 {
                     // Due times are computed from the start timestamp and the output index rather
                     // than by adding a period each time, so rounding never accumulates; at 30 fps
@@ -584,44 +586,54 @@ public sealed class VideoDecoderSession : IAsyncDisposable, IDisposable
             _owner = owner;
             _options = options;
 
-            AVFormatContext* formatContext = null;
-            ThrowIfError(ffmpeg.avformat_open_input(&formatContext, options.Source, null, null), "avformat_open_input");
-            _formatContext = formatContext;
-
-            ThrowIfError(ffmpeg.avformat_find_stream_info(_formatContext, null), "avformat_find_stream_info");
-
-            AVCodec* decoder = null;
-            _streamIndex = ffmpeg.av_find_best_stream(_formatContext, AVMediaType.AVMEDIA_TYPE_VIDEO, -1, -1, &decoder, 0);
-            ThrowIfError(_streamIndex, "av_find_best_stream");
-
-            var videoStream = _formatContext->streams[_streamIndex];
-            _streamTimeBase = videoStream->time_base;
-            if (decoder is null)
+            try
             {
-                decoder = ffmpeg.avcodec_find_decoder(videoStream->codecpar->codec_id);
-            }
+                AVFormatContext* formatContext = null;
+                ThrowIfError(ffmpeg.avformat_open_input(&formatContext, options.Source, null, null), "avformat_open_input");
+                _formatContext = formatContext;
 
-            if (decoder is null)
+                ThrowIfError(ffmpeg.avformat_find_stream_info(_formatContext, null), "avformat_find_stream_info");
+
+                AVCodec* decoder = null;
+                _streamIndex = ffmpeg.av_find_best_stream(_formatContext, AVMediaType.AVMEDIA_TYPE_VIDEO, -1, -1, &decoder, 0);
+                ThrowIfError(_streamIndex, "av_find_best_stream");
+
+                var videoStream = _formatContext->streams[_streamIndex];
+                _streamTimeBase = videoStream->time_base;
+                if (decoder is null)
+                {
+                    decoder = ffmpeg.avcodec_find_decoder(videoStream->codecpar->codec_id);
+                }
+
+                if (decoder is null)
+                {
+                    throw new InvalidOperationException("Unable to find a matching FFmpeg video decoder.");
+                }
+
+                _codecContext = ffmpeg.avcodec_alloc_context3(decoder);
+                if (_codecContext is null)
+                {
+                    throw new InvalidOperationException("Unable to allocate codec context.");
+                }
+
+                ThrowIfError(ffmpeg.avcodec_parameters_to_context(_codecContext, videoStream->codecpar), "avcodec_parameters_to_context");
+                _codecContext->thread_count = ResolveThreadCount(options.DecodeThreadCount);
+                ThrowIfError(ffmpeg.avcodec_open2(_codecContext, decoder, null), "avcodec_open2");
+
+                _decodedFrame = AllocateFrame();
+                _filteredFrame = AllocateFrame();
+                _packet = AllocatePacket();
+
+                InitializeFilterGraph(videoStream);
+                _estimatedSourceFrameDuration = ResolveSourceFrameDuration(_formatContext, videoStream, options.TargetFrameRate);
+            }
+            catch
             {
-                throw new InvalidOperationException("Unable to find a matching FFmpeg video decoder.");
+                // The caller's using never gets a pipeline whose constructor throws, so what was
+                // opened so far is freed here.
+                Dispose();
+                throw;
             }
-
-            _codecContext = ffmpeg.avcodec_alloc_context3(decoder);
-            if (_codecContext is null)
-            {
-                throw new InvalidOperationException("Unable to allocate codec context.");
-            }
-
-            ThrowIfError(ffmpeg.avcodec_parameters_to_context(_codecContext, videoStream->codecpar), "avcodec_parameters_to_context");
-            _codecContext->thread_count = ResolveThreadCount(options.DecodeThreadCount);
-            ThrowIfError(ffmpeg.avcodec_open2(_codecContext, decoder, null), "avcodec_open2");
-
-            _decodedFrame = AllocateFrame();
-            _filteredFrame = AllocateFrame();
-            _packet = AllocatePacket();
-
-            InitializeFilterGraph(videoStream);
-            _estimatedSourceFrameDuration = ResolveSourceFrameDuration(_formatContext, videoStream, options.TargetFrameRate);
         }
 
         public bool TryDecodeInto(FrameBufferSlot slot, CancellationToken cancellationToken)
