@@ -39,9 +39,6 @@ public static class CefRuntime
                 LogSeverity = LogSeverity.Disable
             };
 
-            settings.CefCommandLineArgs.Add("disable-web-security", "1");
-            FenvalixLogger.Warn("CEF web security is disabled for web wallpaper compatibility.");
-
             var initialized = await Cef.InitializeAsync(settings, performDependencyCheck: true, browserProcessHandler: null).ConfigureAwait(false);
             if (!initialized)
             {

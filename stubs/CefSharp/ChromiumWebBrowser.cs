@@ -12,8 +12,6 @@ public sealed class CefSettings
     public bool WindowlessRenderingEnabled { get; set; }
 
     public LogSeverity LogSeverity { get; set; }
-
-    public Dictionary<string, string> CefCommandLineArgs { get; } = new();
 }
 
 public sealed class ChromiumWebBrowser : IWebBrowser, IBrowser, IBrowserHost, IDisposable
