@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Globalization;
+using System.Security;
 using System.Text;
 using Microsoft.Win32;
 
@@ -75,8 +76,20 @@ internal class Program
     internal static void RemoveBundleKeyIfPresent(RegistryHive hive, RegistryView view, string bundleCode)
     {
         using var baseKey = RegistryKey.OpenBaseKey(hive, view);
-        // Opened writable because the subkey may be deleted; the bundle key itself is only read.
-        using var uninstallRoot = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", true);
+        // Opened writable because the subkey may be deleted; the bundle key itself is only read. A
+        // non-elevated, per-user step may not write the machine hive, which is then skipped.
+        RegistryKey? writableRoot;
+        try
+        {
+            writableRoot = baseKey.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", true);
+        }
+        catch (SecurityException)
+        {
+            LogCleanupInfo($"Related bundle cleanup skipped: uninstall root not writable. Hive={hive} View={view}");
+            return;
+        }
+
+        using var uninstallRoot = writableRoot;
         if (uninstallRoot is null)
         {
             LogCleanupInfo($"Related bundle cleanup skipped: uninstall root missing. Hive={hive} View={view}");
