@@ -1,5 +1,3 @@
-using FFmpeg.AutoGen;
-
 namespace Fenvalix.Decoding.FFmpeg;
 
 /// <summary>

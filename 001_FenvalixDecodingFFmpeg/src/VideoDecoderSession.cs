@@ -1,7 +1,5 @@
 using System.Collections.Concurrent;
-using System.Buffers;
 using System.Diagnostics;
-using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -277,7 +275,7 @@ public sealed class VideoDecoderSession : IAsyncDisposable, IDisposable
             // Cancellation is a normal stop: the delivery loop is allowed to finish draining
             // queued frames and no fault is raised.
             deliveryChannel?.Writer.TryComplete();
-            if (deliveryTask is not null )
+            if (deliveryTask is not null)
             {
                 await deliveryTask.ConfigureAwait(false);
             }

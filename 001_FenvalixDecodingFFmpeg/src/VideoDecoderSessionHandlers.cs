@@ -1,9 +1,3 @@
-using System;
-using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
-using System.Threading.Channels;
-using FFmpeg.AutoGen;
-
 namespace Fenvalix.Decoding.FFmpeg;
 
 /// <summary>

@@ -1,5 +1,3 @@
-using System;
-
 namespace Fenvalix.Decoding.FFmpeg;
 
 /// <summary>

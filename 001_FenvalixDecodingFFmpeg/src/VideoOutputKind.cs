@@ -1,10 +1,3 @@
-using System;
-using System.Buffers;
-using System.Collections.Concurrent;
-using System.Runtime.CompilerServices;
-using System.Threading.Channels;
-using FFmpeg.AutoGen;
-
 namespace Fenvalix.Decoding.FFmpeg;
 
 public enum VideoOutputKind

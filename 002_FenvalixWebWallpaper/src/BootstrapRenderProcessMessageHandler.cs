@@ -1,5 +1,4 @@
 using CefSharp;
-using CefSharp.Handler;
 
 namespace Fenvalix.WebWallpaper;
 

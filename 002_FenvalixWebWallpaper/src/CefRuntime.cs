@@ -1,6 +1,5 @@
 using CefSharp;
 using CefSharp.OffScreen;
-using Fenvalix.Core;
 
 namespace Fenvalix.WebWallpaper;
 
