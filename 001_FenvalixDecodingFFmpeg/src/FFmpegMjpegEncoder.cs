@@ -270,14 +270,14 @@ public sealed unsafe class FFmpegMjpegEncoder : IDisposable
         {
             for (var supportedIndex = 0; supportedIndex < supportedCount; supportedIndex++)
             {
-                if (((int*)supportedFormats)[supportedIndex] == (int)preferredFormats[preferredIndex])
+                if (supportedFormats[supportedIndex] == preferredFormats[preferredIndex])
                 {
-                    return (AVPixelFormat)((int*)supportedFormats)[supportedIndex];
+                    return supportedFormats[supportedIndex];
                 }
             }
         }
 
-        return (AVPixelFormat)(*(int*)supportedFormats);
+        return *supportedFormats;
     }
 
     /// <summary>
